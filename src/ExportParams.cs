@@ -10,8 +10,6 @@ using Soneta.CRM;
 using Soneta.Handel;
 using Soneta.Kasa;
 using Soneta.Ksiega;
-using Soneta.Ksiega.Forms;
-using Soneta.KadryPlace;
 using Soneta.Tools;
 using Soneta.Types;
 using Soneta.Business.UI;
@@ -54,7 +52,7 @@ namespace ValvoLix.Eksport
         {
             // Desktop mode decides three things: settings are kept, the file name is required, and
             // the export goes to a file instead of a returned stream.
-            IsDesktop = !App.BusApplication.Instance.Is365;
+            IsDesktop = !Soneta.Business.App.BusApplication.Instance.Is365;
 
             EnovaLicence.AddInLicenceCheck(Session.Login, "Soneta", ExportWorker.TechName, Date.Empty);
 

@@ -1,0 +1,56 @@
+using System.Reflection;
+using System.Runtime.CompilerServices;
+using System.Text;
+using Soneta.Business;
+using Soneta.Business.App;
+using Soneta.Business.Licence;
+using Soneta.Business.UI;
+using Soneta.Core;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace ValvoLix.Eksport.Tests
+{
+    /// <summary>
+    /// The host's part in the tests: a session, the list's context, the parameters as the
+    /// constructor leaves them at the licence check, and the action.
+    /// </summary>
+    internal sealed class TestHost
+    {
+        public readonly Session Session = new Session(new Login());
+        public readonly Context Context;
+
+        public TestHost(bool desktop = false)
+        {
+            BusApplication.Instance.Is365 = !desktop;
+            Context = new Context(Session);
+        }
+
+        public DokEwidencja Dokumenty => CoreModule.GetInstance(Session).DokEwidencja;
+
+        public ExportParams Params()
+        {
+            var prms = (ExportParams)RuntimeHelpers.GetUninitializedObject(typeof(ExportParams));
+            var e = Assert.Throws<TargetInvocationException>(() =>
+                typeof(ExportParams).GetConstructor(new[] { typeof(Context) }).Invoke(prms, new object[] { Context }));
+            Assert.IsType<LicenceException>(e.InnerException);
+            return prms;
+        }
+
+        public object Export(ExportParams prms) => new ExportWorker { ExpParams = prms }.Export();
+
+        /// <summary>
+        /// Exports on the web with every document of the register and gives the text.
+        /// </summary>
+        public string Text(Action<ExportParams> set = null)
+        {
+            var prms = Params();
+            prms.Okres = Soneta.Types.FromTo.Empty;
+            set?.Invoke(prms);
+            return Encoding.GetEncoding(1250).GetString(((NamedStream)Export(prms)).Content);
+        }
+
+        public static string Lines(params string[] lines) => string.Concat(lines.Select(l => l + Environment.NewLine));
+    }
+}
