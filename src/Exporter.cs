@@ -122,12 +122,12 @@ namespace ValvoLix.Eksport
 		void ExportToStream(Accountancy acc) {
 			WriteSepLine();
 			WriteProperty("PK"); WriteProperty("PKE");
-			WriteProperty(_prms.Okres.To);	// data dekretu
+			WriteProperty(_prms.AccOkres.To);	// data dekretu
 			WriteProperty("PK"); WriteProperty((int)0);
-			WriteProperty(_prms.Okres.To);	// data operacji
+			WriteProperty(_prms.AccOkres.To);	// data operacji
 			WriteProperty(String.Empty);
 			WriteProperty((int)0);			// status
-			WriteProperty(String.Format("Obroty kont za okres {0}", _prms.Okres));
+			WriteProperty(String.Format("Obroty kont za okres {0}", _prms.AccOkres));
 			WriteEndLine();
 
 			foreach (ObrotyKontaWorker wor in acc.Items) {
@@ -136,7 +136,7 @@ namespace ValvoLix.Eksport
 					WriteProperty("POZ");
 					WriteProperty(wor.Konto.Symbol);
 					WriteProperty(wor.ObrotyWn);
-					WriteProperty(String.Format("Obroty winien za okres {0}", _prms.Okres));
+					WriteProperty(String.Format("Obroty winien za okres {0}", _prms.AccOkres));
 					WriteProperty();
 					WriteProperty(DekretStronaWinien);
 					WriteEndLine();
@@ -145,7 +145,7 @@ namespace ValvoLix.Eksport
 					WriteProperty("POZ");
 					WriteProperty(wor.Konto.Symbol);
 					WriteProperty(wor.ObrotyMa);
-					WriteProperty(String.Format("Obroty ma za okres {0}", _prms.Okres));
+					WriteProperty(String.Format("Obroty ma za okres {0}", _prms.AccOkres));
 					WriteProperty();
 					WriteProperty(DekretStronaMa);
 					WriteEndLine();

@@ -1,11 +1,13 @@
 using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Text;
+using System.Text.RegularExpressions;
 using Soneta.Business;
 using Soneta.Business.App;
 using Soneta.Business.Licence;
 using Soneta.Business.UI;
 using Soneta.Core;
+using Soneta.Handel;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -52,5 +54,16 @@ namespace ValvoLix.Eksport.Tests
         }
 
         public static string Lines(params string[] lines) => string.Concat(lines.Select(l => l + Environment.NewLine));
+
+        /// <summary>
+        /// The numbers of the documents in an export, from their header records.
+        /// </summary>
+        public static string Numery(string text) => string.Join(",",
+            Regex.Matches(text, "^\"(?:FS|FZ|DM|RKB)\";[^;]*;[^;]*;\"([^\"]*)\"", RegexOptions.Multiline).Select(m => m.Groups[1].Value));
+
+        public static T Dok<T>(TypDokumentu typ, string numer, string symbol = "PZ") where T : DokEwidencji, new() =>
+            new T { Typ = typ, Definicja = new DefinicjaDokumentu { Symbol = symbol }, NumerDokumentu = numer };
+
+        public static MagazynEwidencja Dm(string numer) => Dok<MagazynEwidencja>(TypDokumentu.DokumentMagazynowy, numer);
     }
 }
