@@ -55,6 +55,7 @@ namespace ValvoLix.Eksport
         /// </summary>
         public SerialParams()
         {
+            EksportujEwidencje = true;
             MarkExport = true;
             DokZakup = true;
             DokSprzedaz = true;

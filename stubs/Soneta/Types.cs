@@ -17,7 +17,6 @@ namespace Soneta.Types
 
         public string ToString(string format) => Value.ToString(format);
         public string ToString(string format, IFormatProvider provider) => Value.ToString(format ?? "yyyy-MM-dd", provider);
-        public override string ToString() => ToString("yyyy-MM-dd");
     }
 
     public readonly record struct FromTo(Date From, Date To)
