@@ -65,10 +65,10 @@ namespace ValvoLix.Eksport.Tests
         [Fact]
         public void BranchAndFilterLimitTheAccounts()
         {
-            var text = Obroty(WithPostings(), p => p.Oddział = new OddziałItem(OddziałItemType.WybranyOddział, O1));
-            Assert.Equal(new[] { "\"201\"" }, text.Split(Environment.NewLine).Where(l => l.StartsWith("\"POZ\"")).Select(l => l.Split(';')[1]));
-            text = Obroty(WithPostings(), p => p.AccFiltr = "Symbol LIKE '7%'");
-            Assert.Equal(new[] { "\"700\"" }, text.Split(Environment.NewLine).Where(l => l.StartsWith("\"POZ\"")).Select(l => l.Split(';')[1]));
+            IEnumerable<string> Konta(Action<ExportParams> set) =>
+                Obroty(WithPostings(), set).Split(Environment.NewLine).Where(l => l.StartsWith("\"POZ\"")).Select(l => l.Split(';')[1]);
+            Assert.Equal(new[] { "\"201\"" }, Konta(p => p.Oddział = new OddziałItem(OddziałItemType.WybranyOddział, O1)));
+            Assert.Equal(new[] { "\"700\"" }, Konta(p => p.AccFiltr = "Symbol LIKE '7%'"));
         }
 
         [Fact]
