@@ -10,6 +10,11 @@ namespace ValvoLix.Eksport.Tests
     {
         private static readonly string Plik = Path.Combine(AppContext.BaseDirectory, "storage", "ValvoLix.Eksport.settings.xml");
 
+        public SettingsTests()
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(Plik));
+        }
+
         /// <summary>
         /// The constructor's steps behind the licence check on the desktop: load the saved
         /// settings and apply them.
@@ -61,7 +66,6 @@ namespace ValvoLix.Eksport.Tests
         [Fact]
         public void WhatNoLongerResolvesIsDroppedAndMissingEntriesKeepTheirDefaults()
         {
-            Directory.CreateDirectory(Path.GetDirectoryName(Plik));
             File.WriteAllText(Plik, "<SerialParams><OddType>WybranyOddział</OddType><OddId>99</OddId>"
                 + "<LimitESP><string>KASA</string><string>BANK</string></LimitESP></SerialParams>");
             var host = new TestHost(desktop: true);
