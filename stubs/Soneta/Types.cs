@@ -10,8 +10,6 @@ namespace Soneta.Types
         public static implicit operator DateTime(Date date) => date.Value;
         public static implicit operator Date(DateTime dateTime) => new Date(dateTime.Date);
 
-        public static bool operator <(Date a, Date b) => a.Value < b.Value;
-        public static bool operator >(Date a, Date b) => a.Value > b.Value;
         public static bool operator <=(Date a, Date b) => a.Value <= b.Value;
         public static bool operator >=(Date a, Date b) => a.Value >= b.Value;
 

@@ -1,7 +1,6 @@
 using System.Text;
 using Soneta.Business.UI;
 using Soneta.Core;
-using Soneta.CRM;
 using Soneta.Handel;
 using Soneta.Types;
 using Xunit;

@@ -59,7 +59,7 @@ namespace ValvoLix.Eksport.Tests
         /// The numbers of the documents in an export, from their header records.
         /// </summary>
         public static string Numery(string text) => string.Join(",",
-            Regex.Matches(text, "^\"(?:FS|FZ|DM|RKB)\";[^;]*;[^;]*;\"([^\"]*)\"", RegexOptions.Multiline).Select(m => m.Groups[1].Value));
+            Regex.Matches(text, "^\"(?:FS|DM|RKB)\";[^;]*;[^;]*;\"([^\"]*)\"", RegexOptions.Multiline).Select(m => m.Groups[1].Value));
 
         public static T Dok<T>(TypDokumentu typ, string numer, string symbol = "PZ") where T : DokEwidencji, new() =>
             new T { Typ = typ, Definicja = new DefinicjaDokumentu { Symbol = symbol }, NumerDokumentu = numer };
