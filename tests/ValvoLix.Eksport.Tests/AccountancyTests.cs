@@ -8,7 +8,6 @@ namespace ValvoLix.Eksport.Tests
 {
     public class AccountancyTests
     {
-        private static readonly FromTo Grudzien = new FromTo(new DateTime(2026, 12, 1), new DateTime(2026, 12, 31));
         private static readonly OddzialFirmy O1 = new OddzialFirmy { ID = 1, Symbol = "O1" };
 
         /// <summary>
@@ -46,7 +45,7 @@ namespace ValvoLix.Eksport.Tests
         {
             p.EksportujEwidencje = false;
             p.AccObroty = true;
-            p.AccOkres = Grudzien;
+            p.AccOkres = TestHost.Grudzien;
             set?.Invoke(p);
         });
 

@@ -2,14 +2,12 @@ using Soneta.Core;
 using Soneta.CRM;
 using Soneta.Handel;
 using Soneta.Kasa;
-using Soneta.Types;
 using Xunit;
 
 namespace ValvoLix.Eksport.Tests
 {
     public class SelectionTests
     {
-        private static readonly FromTo Grudzien = new FromTo(new DateTime(2026, 12, 1), new DateTime(2026, 12, 31));
         private static readonly OddzialFirmy O1 = new OddzialFirmy { ID = 1, Symbol = "O1" };
         private static readonly EwidencjaSP Kasa = new EwidencjaSP { ID = 1, Symbol = "KASA" };
         private static readonly EwidencjaSP Bank = new EwidencjaSP { ID = 2, Symbol = "BANK" };
@@ -54,7 +52,7 @@ namespace ValvoLix.Eksport.Tests
         {
             Assert.Equal("A,H", TestHost.Numery(WithDocuments().Text(p =>
             {
-                p.Okres = Grudzien;
+                p.Okres = TestHost.Grudzien;
                 p.DokSprzedaz = false;
                 p.Oddział = new OddziałItem(OddziałItemType.WybranyOddział, O1);
                 p.LimitESP = new[] { Bank };
@@ -72,7 +70,7 @@ namespace ValvoLix.Eksport.Tests
         {
             var host = WithDocuments();
             host.Context.Set(host.Dokumenty.Skip(1).Take(3).ToArray());
-            Assert.Equal("B", TestHost.Numery(host.Text(p => { p.Okres = Grudzien; p.EksportujZaznaczone = true; })));
+            Assert.Equal("B", TestHost.Numery(host.Text(p => { p.Okres = TestHost.Grudzien; p.EksportujZaznaczone = true; })));
             Assert.Equal("B,C,D", TestHost.Numery(host.Text(p => { p.EksportujZaznaczone = true; p.InBufor = true; p.ReEksport = true; })));
         }
     }

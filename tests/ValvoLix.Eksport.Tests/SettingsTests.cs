@@ -1,7 +1,6 @@
 using System.Reflection;
 using Soneta.Core;
 using Soneta.Kasa;
-using Soneta.Types;
 using Xunit;
 
 namespace ValvoLix.Eksport.Tests
@@ -42,7 +41,7 @@ namespace ValvoLix.Eksport.Tests
             CoreModule.GetInstance(host.Session).OddzialyFirmy.Add(o1);
             var kasa = Ewidencja(host, "KASA");
             var prms = host.Params();
-            prms.Okres = new FromTo(new DateTime(2026, 12, 1), new DateTime(2026, 12, 31));
+            prms.Okres = TestHost.Grudzien;
             prms.DokPK = false;
             prms.AuxFeaturesAll = true;
             prms.AccFiltr = "Symbol LIKE '2%'";

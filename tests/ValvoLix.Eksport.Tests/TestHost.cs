@@ -8,6 +8,7 @@ using Soneta.Business.Licence;
 using Soneta.Business.UI;
 using Soneta.Core;
 using Soneta.Handel;
+using Soneta.Types;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -20,6 +21,8 @@ namespace ValvoLix.Eksport.Tests
     /// </summary>
     internal sealed class TestHost
     {
+        public static readonly FromTo Grudzien = new FromTo(new DateTime(2026, 12, 1), new DateTime(2026, 12, 31));
+
         public readonly Session Session = new Session(new Login());
         public readonly Context Context;
 
@@ -48,7 +51,7 @@ namespace ValvoLix.Eksport.Tests
         public string Text(Action<ExportParams> set = null)
         {
             var prms = Params();
-            prms.Okres = Soneta.Types.FromTo.Empty;
+            prms.Okres = FromTo.Empty;
             set?.Invoke(prms);
             return Encoding.GetEncoding(1250).GetString(((NamedStream)Export(prms)).Content);
         }
