@@ -208,8 +208,7 @@ namespace Soneta.Business
 
     public enum VerifierType
     {
-        Error,
-        Warning
+        Error
     }
 
     public enum VerifierAction

@@ -45,25 +45,21 @@ namespace Soneta.EwidencjaVat
 
     public enum StatusStawki
     {
-        Opodatkowana,
-        Zwolniona
+        Opodatkowana
     }
 
     public enum RodzajVAT
     {
-        Towary,
-        Usługi
+        Towary
     }
 
     public enum OdliczeniaVAT
     {
-        Tak,
-        Nie
+        Tak
     }
 
     public enum DzialalnoscGospodarcza
     {
-        Opodatkowana,
-        Zwolniona
+        Opodatkowana
     }
 }
