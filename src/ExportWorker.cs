@@ -85,9 +85,7 @@ namespace ValvoLix.Eksport
                         doc.Exported = true;
                     trans.Commit();
                 }
-                // Only on desktop does this code save the session after the commit.
-                if (ExpParams.IsDesktop)
-                    ExpParams.Session.Save();
+                ExpParams.Session.Save();
             }
             return exporter.Summary;
         }

@@ -638,9 +638,9 @@ namespace ValvoLix.Eksport
 					WriteProperty("CCH");
 					WriteProperty(fd.Name);
 					if (fd.TypeNumber == FeatureTypeNumber.Kontrahent)
-						WriteProperty(((Kontrahent)row.Features[i]).Kod);
+						WriteProperty(row.Features[i] != null ? ((Kontrahent)row.Features[i]).Kod : String.Empty);
 					else
-						WriteProperty(row.Features[i].ToString());
+						WriteProperty(row.Features[i] != null ? row.Features[i].ToString() : String.Empty);
 					WriteEndLine();
 				}
 			}

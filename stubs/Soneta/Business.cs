@@ -242,7 +242,8 @@ namespace Soneta.Business
 
         public object this[int i]
         {
-            get => values.GetValueOrDefault(i, string.Empty);
+            // An unset reference feature has no row.
+            get => values.GetValueOrDefault(i, Definitions[i].TypeNumber == FeatureTypeNumber.Kontrahent ? null : string.Empty);
             set => values[i] = value;
         }
     }

@@ -180,7 +180,8 @@ namespace ValvoLix.Eksport.Tests
                 new FeatureDefinition { Name = "Suma", Algorithm = FeatureAlgorithm.Sum },
                 new FeatureDefinition { Name = "Prac", TypeNumber = FeatureTypeNumber.Kontrahent, ReferenceTable = new TableInfo { TableName = "Pracownicy" } },
                 new FeatureDefinition { Name = "Kontr", TypeNumber = FeatureTypeNumber.Kontrahent, ReferenceTable = new TableInfo { TableName = "Kontrahenci" } },
-                new FeatureDefinition { Name = "Pusta" }
+                new FeatureDefinition { Name = "Pusta" },
+                new FeatureDefinition { Name = "BezKontr", TypeNumber = FeatureTypeNumber.Kontrahent, ReferenceTable = new TableInfo { TableName = "Kontrahenci" } }
             });
             dm.Features[0] = "5";
             dm.Features[1] = new Kontrahent { Kod = "P" };
@@ -188,7 +189,7 @@ namespace ValvoLix.Eksport.Tests
             host.Dokumenty.Add(dm);
 
             Assert.EndsWith(TestHost.Lines("\"CCH\";\"Kontr\";\"K1\""), host.Text(p => p.MarkExport = false));
-            Assert.EndsWith(TestHost.Lines("\"CCH\";\"Kontr\";\"K1\"", "\"CCH\";\"Pusta\";\"\""), host.Text(p => p.AuxFeaturesAll = true));
+            Assert.EndsWith(TestHost.Lines("\"CCH\";\"Kontr\";\"K1\"", "\"CCH\";\"Pusta\";\"\"", "\"CCH\";\"BezKontr\";\"\""), host.Text(p => p.AuxFeaturesAll = true));
         }
 
         [Fact]
