@@ -123,10 +123,10 @@ namespace ValvoLix.Eksport
 			WriteSepLine();
 			WriteProperty("PK"); WriteProperty("PKE");
 			WriteProperty(_prms.AccOkres.To);	// data dekretu
-			WriteProperty("PK"); WriteProperty((int)0);
+			WriteProperty("PK"); WriteProperty(0);
 			WriteProperty(_prms.AccOkres.To);	// data operacji
 			WriteProperty(String.Empty);
-			WriteProperty((int)0);			// status
+			WriteProperty(0);			// status
 			WriteProperty(String.Format("Obroty kont za okres {0}", _prms.AccOkres));
 			WriteEndLine();
 
@@ -587,22 +587,22 @@ namespace ValvoLix.Eksport
 				switch (podmiot.RodzajPodmiotu) {
 					case RodzajPodmiotu.OsobaFizyczna:
 					case RodzajPodmiotu.OsobaPrawna:
-						WriteProperty((int)2);
+						WriteProperty(2);
 						break;
 					case RodzajPodmiotu.Kontrahenci:
 					case RodzajPodmiotu.Inne:
-						WriteProperty((int)1);
+						WriteProperty(1);
 						break;
 					default:
-						WriteProperty((int)0); // nieznane (jawne 0)
+						WriteProperty(0); // nieznane (jawne 0)
 						break;
 				}
 				switch (podmiot.StatusPodmiotu) {
 					case StatusPodmiotu.Finalny:
-						WriteProperty((int)1);
+						WriteProperty(1);
 						break;
 					default:
-						WriteProperty((int)0);
+						WriteProperty(0);
 						break;
 				}
 				if (_prms.AuxAddresses) {
