@@ -56,8 +56,6 @@ namespace ValvoLix.Eksport
 
             EnovaLicence.AddInLicenceCheck(Session.Login, "Soneta", ExportWorker.TechName, Date.Empty);
 
-            SerialParams sp;
-
             if (IsDesktop)
             {
                 var progressLog = new Log("Progress");
@@ -66,7 +64,7 @@ namespace ValvoLix.Eksport
 
             // Settings that fail to load or apply are dropped without an error, and the context
             // defaults below are used instead.
-            sp = null;
+            SerialParams sp = null;
             if (IsDesktop)
             {
                 try
@@ -183,9 +181,9 @@ namespace ValvoLix.Eksport
             if (!IsReadOnlyOddział())
             {
                 OddziałItemType eType = sp.OddType;
-                OddzialFirmy fPtr = (eType == OddziałItemType.WybranyOddział) ? CoreModule.GetInstance(Session).OddzialyFirmy[sp.OddId] : null;
+                OddzialFirmy oddzialFirmy = (eType == OddziałItemType.WybranyOddział) ? CoreModule.GetInstance(Session).OddzialyFirmy[sp.OddId] : null;
                 // A saved branch that no longer exists falls back to "all available".
-                if (fPtr == null && eType == OddziałItemType.WybranyOddział)
+                if (oddzialFirmy == null && eType == OddziałItemType.WybranyOddział)
                     eType = OddziałItemType.RazemDostępne;
 
                 switch (eType)
@@ -203,7 +201,7 @@ namespace ValvoLix.Eksport
                         Oddział = new OddziałItem(OddziałItemType.Dowolny, "[z oddziałem]");
                         break;
                     case OddziałItemType.WybranyOddział:
-                        Oddział = new OddziałItem(OddziałItemType.WybranyOddział, fPtr);
+                        Oddział = new OddziałItem(OddziałItemType.WybranyOddział, oddzialFirmy);
                         break;
                 }
             }
